@@ -37,7 +37,7 @@ namespace Agent.Modules.HealthCheck
                                         new TalmetiaInstaller.OBS(),
                                         new Sevenzip(),
                                         new Steam(),
-                                        new SteamVR(),
+                                        new TalmetiaInstaller.SteamVR(),
                                         new SublimeText(),
                                         new TightVnc(),
                                         new VncViewer(),

@@ -1,4 +1,3 @@
-using Agent.Models.Global;
 using Agent.Modules;
 using Agent.Modules.Settings;
 using HTTPProtocol.Models.Config;

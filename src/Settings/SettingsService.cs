@@ -1,10 +1,8 @@
 using Agent.Models;
 using Agent.Modules.Configs;
 using Agent.Modules.Processes;
-using DevconClient;
 using HTTPProtocol.Models.Config;
 using HTTPProtocol.Models.Settings;
-using HTTPProtocol.Responses;
 using HTTPProtorol.Models.Config;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Agent.Models;
-using Agent.Models.SteamVR;
 using Agent.Modules.Settings;
 using HTTPProtocol.Models.SteamVR;
 using Serilog;
