@@ -74,10 +74,9 @@ namespace Agent.Modules
                     {
                         _isPlaying = true;
 
-                        var waveFile =
-                            @"Resources\Audio\" +
+                        var waveFile = Path.Combine(AppContext.BaseDirectory, "Resources", "Audio",
                             "Talmetia_TransitionMusic" +
-                            ".wav";
+                            ".wav");
 
                         using var reader = new AudioFileReader(waveFile);
                         using var waveOutEvent = new WaveOutEvent();
@@ -239,7 +238,7 @@ namespace Agent.Modules
             var agentSettings = _settingsService.Settings.Item();
             var setAsDefault = device.SetAsDefault();
             Task.Delay(agentSettings.AudioDeviceChangeDelay).Wait();
-            agentSettings.AudioDevice = adi;
+            if (isPlayback) agentSettings.AudioDevice = adi; else agentSettings.CaptureDevice = adi;
             _settingsService.UpdateSettings(agentSettings);
 
             return setAsDefault;

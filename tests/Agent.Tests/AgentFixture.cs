@@ -1,10 +1,11 @@
 using System.Diagnostics;
-using System.Net.Http.Json;
+using System.Text;
 using Agent.Modules.Settings;
 using HTTPProtocol.Models.Config;
 using HTTPProtocol.Models.Settings;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Agent.Tests;
@@ -106,7 +107,8 @@ public sealed class AgentFixture : IDisposable
 
     public async Task<JToken> Post(string url, object body = null)
     {
-        string text = await Ok(await Client.PostAsync(url, JsonContent.Create(body)));
+        string text = await Ok(await Client.PostAsync(url,
+            new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")));
         return text.Length == 0 ? null : JToken.Parse(text);
     }
 
