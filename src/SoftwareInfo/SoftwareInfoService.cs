@@ -174,7 +174,7 @@ public class SoftwareInfoService : IDisposable
                 string manifestStr = File.ReadAllText(manifestPath);
                 // The version is the folder name with the app folder prefix stripped, for example
                 // "C:\\B\\Game\\1.2" gives "1.2".
-                string ver = version.Replace(app+"\\", "");
+                string ver = version.Replace(app + Path.DirectorySeparatorChar, "");
                 // Fills the version only where the manifest has an empty Version or BuildVersion
                 // field; a filled field is left as it is.
                 if (!manifestStr.Contains("BuildVersion"))
@@ -341,9 +341,9 @@ public class SoftwareInfoService : IDisposable
         string manifestNameWithoutExtension = Path.GetFileNameWithoutExtension(_manifestName);
         // Backups are files starting with "Manifest" other than Manifest.json itself.
         List<string> backupFiles = Directory.GetFiles(dir).Where(p => Path.GetFileName(p).StartsWith(manifestNameWithoutExtension) && !p.Contains(_manifestName)).ToList();
-        // Sorting by name is not date order: ddMMyyyy puts the day first, so the "last" file is
-        // not always the newest.
-        var sortedFiles = from f in backupFiles orderby f select f;
+        // A backup keeps the write time of the manifest it was, so the last by write time is the
+        // newest; the ddMMyyyy names do not sort by date.
+        var sortedFiles = from f in backupFiles orderby File.GetLastWriteTime(f) select f;
         string lastBackup = sortedFiles.LastOrDefault();
         try
         {

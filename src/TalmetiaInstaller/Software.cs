@@ -31,10 +31,11 @@ namespace TalmetiaInstaller
 
         private static IEnumerable<string> InstalledNames()
         {
-            foreach (RegistryKey hive in new[] { Registry.LocalMachine, Registry.CurrentUser })
+            foreach (RegistryHive hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
             foreach (string keyName in UninstallKeys)
             {
-                using RegistryKey uninstall = hive.OpenSubKey(keyName);
+                using RegistryKey root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
+                using RegistryKey uninstall = root.OpenSubKey(keyName);
                 foreach (string subKey in uninstall?.GetSubKeyNames() ?? [])
                 {
                     using RegistryKey program = uninstall.OpenSubKey(subKey);

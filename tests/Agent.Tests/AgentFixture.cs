@@ -103,20 +103,21 @@ public sealed class AgentFixture : IDisposable
         File.WriteAllText(path, content.ToString());
     }
 
-    public async Task<JToken> Get(string url) => JToken.Parse(await Ok(await Client.GetAsync(url)));
+    public async Task<JToken> Get(string url) => await Ok(await Client.GetAsync(url));
 
-    public async Task<JToken> Post(string url, object body = null)
-    {
-        string text = await Ok(await Client.PostAsync(url,
-            new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")));
-        return text.Length == 0 ? null : JToken.Parse(text);
-    }
+    public async Task<JToken> Post(string url, object body = null) => await Ok(await Client.PostAsync(url,
+        new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")));
 
-    private static async Task<string> Ok(HttpResponseMessage response)
+    /// <summary>
+    /// The answer's JSON, a string answered as text, or null for an empty answer.
+    /// </summary>
+    private static async Task<JToken> Ok(HttpResponseMessage response)
     {
         string text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{response.StatusCode}: {text}");
-        return text;
+        if (text.Length == 0)
+            return null;
+        return response.Content.Headers.ContentType?.MediaType == "text/plain" ? text : JToken.Parse(text);
     }
 
     /// <summary>
@@ -132,6 +133,25 @@ public sealed class AgentFixture : IDisposable
             Thread.Sleep(100);
         }
         return true;
+    }
+
+    /// <summary>
+    /// What the agent logs to the console while the action runs.
+    /// </summary>
+    public static async Task<string> Logged(Func<Task> action)
+    {
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
     }
 
     public static bool IsRunning(int pid)

@@ -77,19 +77,9 @@ public class AudioTests(AgentFixture agent)
     [Fact]
     public async Task TransitionMusicIsFoundAndItsPlaybackFailureLogged()
     {
-        TextWriter console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            await agent.Service<AudioService>().Play();
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
+        string output = await AgentFixture.Logged(() => agent.Service<AudioService>().Play());
 
-        Assert.Contains("winmm", output.ToString());
-        Assert.DoesNotContain("Could not find file", output.ToString());
+        Assert.Contains("winmm", output);
+        Assert.DoesNotContain("Could not find file", output);
     }
 }
