@@ -43,7 +43,7 @@ public class MediaTests(AgentFixture agent)
     [Fact]
     public void ProxiesRunFromTheStartAndBothRestartWhenOneStops()
     {
-        Assert.Equal(["16080 127.0.0.1:15900", "16081 127.0.0.1:15900"], Args("websockify").Take(2).Select(a => a.Split(' ', 2)[1]));
+        Assert.Equal(["16080 127.0.0.1:15900", "16081 127.0.0.1:15900"], Args("websockify").Take(2).Select(a => a.Split(" ", 2)[1]).Order());
         int[] proxies = Running("websockify");
         Assert.Equal(2, proxies.Length);
 
