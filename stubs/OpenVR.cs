@@ -121,9 +121,10 @@ public class CVRSystem
     public void GetDeviceToAbsoluteTrackingPose(ETrackingUniverseOrigin eOrigin, float fPredictedSecondsToPhotonsFromNow,
         TrackedDevicePose_t[] pTrackedDevicePoseArray)
     {
-        for (uint i = 0; i < pTrackedDevicePoseArray.Length; i++)
+        JsonArray devices = OpenVR.Load()?["devices"] as JsonArray;
+        for (int i = 0; i < pTrackedDevicePoseArray.Length; i++)
         {
-            JsonNode device = Device(i);
+            JsonNode device = i < devices?.Count ? devices[i] : null;
             float[] m = device?["pose"]?.AsArray().Select(v => (float)v).ToArray();
             pTrackedDevicePoseArray[i] = new TrackedDevicePose_t
             {
