@@ -27,34 +27,7 @@ public class OpenVrApi
     /// <summary>
     /// The connected devices; none while SteamVR is absent.
     /// </summary>
-    public List<TrackedDevice> TrackedDevices
-    {
-        get
-        {
-            CVRSystem system = System;
-            var devices = new List<TrackedDevice>();
-            if (system == null)
-                return devices;
-            TrackedDevicePose_t[] poses = GetRawPoses(system);
-            for (uint i = 0; i < OpenVR.k_unMaxTrackedDeviceCount; i++)
-            {
-                if (!system.IsTrackedDeviceConnected(i))
-                    continue;
-                ETrackedPropertyError error = ETrackedPropertyError.TrackedProp_Success;
-                devices.Add(new TrackedDevice
-                {
-                    Index = i,
-                    Type = system.GetTrackedDeviceClass(i),
-                    SerialNumber = GetString(system, i, ETrackedDeviceProperty.Prop_SerialNumber_String),
-                    DongleSerialNumber = GetString(system, i, ETrackedDeviceProperty.Prop_ConnectedWirelessDongle_String),
-                    BatteryValue = system.GetFloatTrackedDeviceProperty(i, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error),
-                    IsCharging = system.GetBoolTrackedDeviceProperty(i, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error),
-                    IsTracked = poses[i].bPoseIsValid
-                });
-            }
-            return devices;
-        }
-    }
+    public List<TrackedDevice> TrackedDevices => ReadDevices(out _);
 
     public ulong CurrentUniverseId
     {
@@ -80,8 +53,9 @@ public class OpenVrApi
     /// </summary>
     public HmdMatrix34_t? GetDevicePose(string serialNumber)
     {
-        TrackedDevice device = TrackedDevices.FirstOrDefault(d => d.SerialNumber == serialNumber && d.IsTracked);
-        return device == null ? null : GetRawPoses(System)[device.Index].mDeviceToAbsoluteTracking;
+        TrackedDevice device = ReadDevices(out TrackedDevicePose_t[] poses)
+            .FirstOrDefault(d => d.SerialNumber == serialNumber && d.IsTracked);
+        return device == null ? null : poses[device.Index].mDeviceToAbsoluteTracking;
     }
 
     /// <summary>
@@ -107,11 +81,10 @@ public class OpenVrApi
     /// </summary>
     public HmdMatrix34_t? SetZeroPoseAndPlayAreaWithControllers(float[] area, float[][][] bounds)
     {
-        List<TrackedDevice> controllers = TrackedDevices
+        List<TrackedDevice> controllers = ReadDevices(out TrackedDevicePose_t[] poses)
             .Where(d => d.Type == ETrackedDeviceClass.Controller && d.IsTracked).Take(2).ToList();
         if (controllers.Count < 2)
             return null;
-        TrackedDevicePose_t[] poses = GetRawPoses(System);
         HmdMatrix34_t a = poses[controllers[0].Index].mDeviceToAbsoluteTracking;
         HmdMatrix34_t b = poses[controllers[1].Index].mDeviceToAbsoluteTracking;
         float dx = b.m3 - a.m3, dz = b.m11 - a.m11;
@@ -167,11 +140,35 @@ public class OpenVrApi
         }
     }
 
-    private static TrackedDevicePose_t[] GetRawPoses(CVRSystem system)
+    /// <summary>
+    /// The connected devices, and the raw poses that their IsTracked was read from: one read, so a
+    /// device's pose is the one it was found tracked in. None while SteamVR is absent.
+    /// </summary>
+    private static List<TrackedDevice> ReadDevices(out TrackedDevicePose_t[] poses)
     {
-        var poses = new TrackedDevicePose_t[OpenVR.k_unMaxTrackedDeviceCount];
+        CVRSystem system = System;
+        var devices = new List<TrackedDevice>();
+        poses = new TrackedDevicePose_t[OpenVR.k_unMaxTrackedDeviceCount];
+        if (system == null)
+            return devices;
         system.GetDeviceToAbsoluteTrackingPose(ETrackingUniverseOrigin.TrackingUniverseRawAndUncalibrated, 0, poses);
-        return poses;
+        for (uint i = 0; i < OpenVR.k_unMaxTrackedDeviceCount; i++)
+        {
+            if (!system.IsTrackedDeviceConnected(i))
+                continue;
+            ETrackedPropertyError error = ETrackedPropertyError.TrackedProp_Success;
+            devices.Add(new TrackedDevice
+            {
+                Index = i,
+                Type = system.GetTrackedDeviceClass(i),
+                SerialNumber = GetString(system, i, ETrackedDeviceProperty.Prop_SerialNumber_String),
+                DongleSerialNumber = GetString(system, i, ETrackedDeviceProperty.Prop_ConnectedWirelessDongle_String),
+                BatteryValue = system.GetFloatTrackedDeviceProperty(i, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error),
+                IsCharging = system.GetBoolTrackedDeviceProperty(i, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error),
+                IsTracked = poses[i].bPoseIsValid
+            });
+        }
+        return devices;
     }
 
     private static string GetString(CVRSystem system, uint index, ETrackedDeviceProperty prop)
