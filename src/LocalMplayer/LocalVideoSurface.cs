@@ -88,7 +88,7 @@ namespace Agent.Modules.LocalMplayer
 
             // mpv also gets -shuffle and loops forever, so the order written to the file is
             // shuffled again at play time.
-            return "-playlist=" + Path.Combine(_playlistPath, "playlist.txt") + " -loop-playlist=inf  -shuffle  " + _args;
+            return "-playlist=\"" + Path.Combine(_playlistPath, "playlist.txt") + "\" -loop-playlist=inf  -shuffle  " + _args;
         }
 
         public async Task<string> StopPlaylist()

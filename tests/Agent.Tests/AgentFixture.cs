@@ -13,7 +13,8 @@ namespace Agent.Tests;
 /// <summary>
 /// One agent for all tests, started as Program starts it on a data folder of its own: the local
 /// application data folder is a temporary one, with settings, SteamVR paths, the OpenVR and audio
-/// stand-ins' files and scripts that stand for mpv, OBS and websockify written in it first.
+/// stand-ins' files and scripts that stand for mpv, OBS and websockify written in it first; each
+/// script records its folder, its number of arguments and its arguments.
 /// </summary>
 public sealed class AgentFixture : IDisposable
 {
@@ -32,7 +33,7 @@ public sealed class AgentFixture : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
         foreach (string program in new[] { "mpv", "obs", "websockify" })
-            Script(program, $"echo \"$PWD $*\" >> {Root}/{program}.args\nwhile :; do sleep 1; done");
+            Script(program, $"echo \"$PWD $# $*\" >> {Root}/{program}.args\nwhile :; do sleep 1; done");
         Directory.CreateDirectory(Path.Combine(Root, "devcon"));
         File.Copy(Path.Combine(Repo, "stubs", "host", "devcon", "devcon.exe"), Path.Combine(Root, "devcon", "devcon.exe"));
         File.WriteAllText(Path.Combine(Root, "devcon", "devices.txt"), "USB\\VID_28DE&PID_2101\\LHR-TRACKER1 : Watchman Dongle\n");
@@ -50,9 +51,9 @@ public sealed class AgentFixture : IDisposable
              {"id":"44444444-4444-4444-4444-444444444444","fullName":"Headset mic","type":"Capture","volume":80}]
             """));
         Directory.CreateDirectory(ConfigRoot);
-        Directory.CreateDirectory(Path.Combine(Root, "videos"));
-        File.WriteAllText(Path.Combine(Root, "videos", "a.mp4"), "");
-        File.WriteAllText(Path.Combine(Root, "videos", "b.mp4"), "");
+        Directory.CreateDirectory(Path.Combine(Root, "my videos"));
+        File.WriteAllText(Path.Combine(Root, "my videos", "a.mp4"), "");
+        File.WriteAllText(Path.Combine(Root, "my videos", "b.mp4"), "");
         new SettingsService { ConfigRoot = ConfigRoot }.UpdateSettings(new AgentSettings
         {
             BuildsPath = Builds,
@@ -62,7 +63,7 @@ public sealed class AgentFixture : IDisposable
             AudioDeviceChangeDelay = 0, MultiverseUpdateLatency = 100, RestartTrackerDelay = 100, DelayBeforeClosePlayer = 0,
             LocalSurfaceSettings = new LocalSurfaceSettings
             {
-                MPVPath = Path.Combine(Bin, "mpv"), MPVstandartArguments = "--fs", MPVPlaylistPath = Path.Combine(Root, "videos")
+                MPVPath = Path.Combine(Bin, "mpv"), MPVstandartArguments = "--fs", MPVPlaylistPath = Path.Combine(Root, "my videos")
             },
             WebSockifyPath = Path.Combine(Bin, "websockify"),
             VNCWebSocketPortTemporary = 16080, VNCWebSocketPortPermanent = 16081, VNCPort = 15900

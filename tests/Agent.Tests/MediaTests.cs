@@ -15,13 +15,13 @@ public class MediaTests(AgentFixture agent)
     public async Task PlaylistIsWrittenAndPlayedAloneThenClosed()
     {
         using var old = Process.Start(Path.Combine(agent.Bin, "mpv"));
-        string videos = Path.Combine(agent.Root, "videos");
+        string videos = Path.Combine(agent.Root, "my videos");
 
         Assert.Equal("Started", (string)await agent.Post("/LocalVideoSurface/Init"));
 
         Assert.Equal(["a.mp4", "b.mp4"], File.ReadAllLines(Path.Combine(videos, "playlist.txt")).Select(Path.GetFileName).Order());
         Assert.True(AgentFixture.Eventually(() => old.HasExited && Args("mpv").Length == 2));
-        Assert.EndsWith($" -playlist={videos}/playlist.txt -loop-playlist=inf -shuffle --fs", Args("mpv")[1]);
+        Assert.EndsWith($" 4 -playlist={videos}/playlist.txt -loop-playlist=inf -shuffle --fs", Args("mpv")[1]);
         Assert.Single(Running("mpv"));
         Assert.Equal("Mpv was closed", (string)await agent.Post("/LocalVideoSurface/Stop"));
         Assert.True(AgentFixture.Eventually(() => Running("mpv").Length == 0));
@@ -35,7 +35,7 @@ public class MediaTests(AgentFixture agent)
         Assert.Equal("OBS started", (string)await agent.Post("/Obs/Launch"));
 
         Assert.True(AgentFixture.Eventually(() => old.HasExited && Args("obs").Length == 2));
-        Assert.Equal($"{agent.Bin} --minimize-to-tray --scene WithoutName", Args("obs")[1]);
+        Assert.Equal($"{agent.Bin} 3 --minimize-to-tray --scene WithoutName", Args("obs")[1]);
         Assert.Equal("OBS stopped", (string)await agent.Post("/Obs/Close"));
         Assert.True(AgentFixture.Eventually(() => Running("obs").Length == 0));
     }
@@ -43,7 +43,7 @@ public class MediaTests(AgentFixture agent)
     [Fact]
     public void ProxiesRunFromTheStartAndBothRestartWhenOneStops()
     {
-        Assert.Equal(["16080 127.0.0.1:15900", "16081 127.0.0.1:15900"], Args("websockify").Take(2).Select(a => a.Split(" ", 2)[1]).Order());
+        Assert.Equal(["16080 127.0.0.1:15900", "16081 127.0.0.1:15900"], Args("websockify").Take(2).Select(a => a.Split(" ", 3)[2]).Order());
         int[] proxies = Running("websockify");
         Assert.Equal(2, proxies.Length);
 
