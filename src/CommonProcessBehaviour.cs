@@ -105,6 +105,8 @@ namespace Agent.Modules
                 if (except != null)
                 {
                     _registry.Remove(except);
+                    if (_processWatchers.Remove(except, out AppProcessWatcher stale))
+                        stale.Dispose();
 
                 }
 
@@ -240,7 +242,8 @@ namespace Agent.Modules
                 catch (Exception e)
                 {
                     log.Error(e, "error stopping process " + pd?.Path);
-
+                    if (IsRunning(pd.PID))
+                        return new StartProcessResult { ProcessDescriptor = pd, ErrorText = e.Message, Error = StartProcessError.Unknown };
                 }
 
                 pd.IsRun = false;

@@ -72,7 +72,7 @@ public class ProcessesTests(AgentFixture agent)
 
     /// <summary>
     /// The kill itself looks for child processes through WMI, which throws here: the process is left
-    /// running, and the test kills it.
+    /// running, Stop answers the error, and the test kills it.
     /// </summary>
     [Fact]
     public async Task StopRemovesTheProcessAndItsWatcher()
@@ -83,17 +83,23 @@ public class ProcessesTests(AgentFixture agent)
         JToken stopped = await agent.Post("/Processes/Stop?guid=" + pd["guid"]);
         await agent.Post("/Processes/KillById?id=" + pd["pid"]);
 
-        Assert.False((bool)stopped["processDescriptor"]["isRun"]);
+        Assert.Equal((int)StartProcessError.Unknown, (int)stopped["error"]);
+        Assert.True((bool)stopped["processDescriptor"]["isRun"]);
         Assert.Contains("StopProcess", TodaysLog());
         Assert.True(AgentFixture.Eventually(() => !AgentFixture.IsRunning((int)pd["pid"])));
         Thread.Sleep(1500);
         Assert.Null((await agent.Get("/Processes/List"))[(string)pd["guid"]]);
     }
 
+    /// <summary>
+    /// A process that has exited is started again; one that the kill leaves running is not doubled.
+    /// </summary>
     [Fact]
-    public async Task RestartStartsTheSameDescriptorAgain()
+    public async Task RestartStartsTheSameDescriptorAgainOnlyOnceTheOldOneIsGone()
     {
         JToken pd = (await Start("restarted", "/bin/sleep", "30"))["processDescriptor"];
+        await agent.Post("/Processes/KillById?id=" + pd["pid"]);
+        Assert.True(AgentFixture.Eventually(() => !AgentFixture.IsRunning((int)pd["pid"])));
 
         JToken restarted = (await agent.Post("/Processes/Restart?guid=" + pd["guid"]))["processDescriptor"];
 
@@ -101,8 +107,10 @@ public class ProcessesTests(AgentFixture agent)
         Assert.NotEqual((int)pd["pid"], (int)restarted["pid"]);
         Assert.Equal(restarted["pid"], (await agent.Get("/Processes/List"))[(string)pd["guid"]]["pid"]);
         Assert.Contains("RestartProcess", TodaysLog());
-        foreach (JToken p in new[] { pd, restarted })
-            await agent.Post("/Processes/KillById?id=" + p["pid"]);
+        JToken refused = await agent.Post("/Processes/Restart?guid=" + pd["guid"]);
+        Assert.Equal((int)StartProcessError.Unknown, (int)refused["error"]);
+        Assert.Equal(restarted["pid"], refused["processDescriptor"]["pid"]);
+        await agent.Post("/Processes/KillById?id=" + restarted["pid"]);
     }
 
     [Fact]
