@@ -20,6 +20,8 @@ namespace LibreHardwareMonitor.Hardware
             foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady))
                 Hardware.Add(new Storage.GenericHardDisk(drive));
         }
+
+        public void Close() => Hardware.Clear();
     }
 }
 

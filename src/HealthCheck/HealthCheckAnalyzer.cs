@@ -76,7 +76,7 @@ namespace Agent.Modules.HealthCheck
 
                 if(freespace < 0.1 )
                 {
-                    report.Warnings.Add($"There is low disk space on drive {d.Name}, only {freespace*100}% remaining. It is recommended to free up space to ensure smooth system operation.");
+                    report.Warnings.Add($"There is low disk space on drive {d.Name}, only {freespace*100:0}% remaining. It is recommended to free up space to ensure smooth system operation.");
                 }
             }
             // RAMqty is whole GiB: 8 to 15 gives a warning, below 8 an error, 16 or more nothing.

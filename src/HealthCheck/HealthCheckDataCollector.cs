@@ -41,9 +41,10 @@ namespace Agent.Modules.HealthCheck
         /// </summary>
         private string GetCpuInfo()
         {
-            ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
+            using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
 
-            foreach (ManagementObject managementObject in managementObjectSearcher.Get())
+            using ManagementObjectCollection managementObjects = managementObjectSearcher.Get();
+            foreach (ManagementObject managementObject in managementObjects)
             {
                 return managementObject["Name"].ToString();
             }
@@ -56,9 +57,10 @@ namespace Agent.Modules.HealthCheck
         private string GetGpuInfo()
         {
             string gpuInfo = string.Empty;
-            ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController WHERE AdapterCompatibility='NVIDIA' OR AdapterCompatibility='AMD'");
+            using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController WHERE AdapterCompatibility='NVIDIA' OR AdapterCompatibility='AMD'");
 
-            foreach (ManagementObject managementObject in managementObjectSearcher.Get())
+            using ManagementObjectCollection managementObjects = managementObjectSearcher.Get();
+            foreach (ManagementObject managementObject in managementObjects)
             {
                 return managementObject["Name"].ToString();
             }
@@ -68,9 +70,10 @@ namespace Agent.Modules.HealthCheck
         private string GetMotherBoardInfo()
         {
             string motherboardInfo = string.Empty;
-            ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard");
+            using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard");
 
-            foreach (ManagementObject managementObject in managementObjectSearcher.Get())
+            using ManagementObjectCollection managementObjects = managementObjectSearcher.Get();
+            foreach (ManagementObject managementObject in managementObjects)
             {
                 return managementObject["Product"].ToString();
             }
@@ -79,9 +82,10 @@ namespace Agent.Modules.HealthCheck
         private double GetRamQty()
         {
             double ram = 0;
-            ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
+            using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
 
-            foreach (ManagementObject managementObject in managementObjectSearcher.Get())
+            using ManagementObjectCollection managementObjects = managementObjectSearcher.Get();
+            foreach (ManagementObject managementObject in managementObjects)
             {
                 // For example, 17,041,694,720 bytes / 1024³ is about 15.87, rounded to 16 GiB.
                 double physicalMemorybyte = Convert.ToDouble(Convert.ToUInt64(managementObject["TotalPhysicalMemory"]));
@@ -111,39 +115,46 @@ namespace Agent.Modules.HealthCheck
 
         /// <summary>
         /// Only the first volume of each physical disk is reported, and disks other than generic
-        /// ATA or NVMe are skipped. A disk with no volume throws and fails the whole report.
+        /// ATA or NVMe are skipped, as are disks with no volume.
         /// </summary>
         private List<DiskInfo> GetDisksInfo()
         {
             List<DiskInfo> disks = new List<DiskInfo>();
             var computer = new Computer() { IsStorageEnabled = true };
             computer.Open();
-            foreach (var hardwareItem in computer.Hardware)
+            try
             {
-                if (hardwareItem is GenericHardDisk hardDisk)
+                foreach (var hardwareItem in computer.Hardware)
                 {
-                    DiskInfo di = new DiskInfo()
+                    if (hardwareItem is GenericHardDisk { DriveInfos.Length: > 0 } hardDisk)
                     {
-                        Name = hardDisk.DriveInfos[0].Name,
-                        TotalSpace = Math.Round(ConvertByteToGbyte(hardDisk.DriveInfos[0].TotalSize), 2),
-                        FreeSpace = Math.Round(ConvertByteToGbyte(hardDisk.DriveInfos[0].TotalFreeSpace), 2),
-                        SMARTStatus = hardDisk.Smart.IsValid,
-                    };
-                    disks.Add(di);
-                }
-                else if (hardwareItem is NVMeGeneric nvmeHardDisk)
-                {
-                    DiskInfo di = new DiskInfo()
+                        DiskInfo di = new DiskInfo()
+                        {
+                            Name = hardDisk.DriveInfos[0].Name,
+                            TotalSpace = Math.Round(ConvertByteToGbyte(hardDisk.DriveInfos[0].TotalSize), 2),
+                            FreeSpace = Math.Round(ConvertByteToGbyte(hardDisk.DriveInfos[0].TotalFreeSpace), 2),
+                            SMARTStatus = hardDisk.Smart.IsValid,
+                        };
+                        disks.Add(di);
+                    }
+                    else if (hardwareItem is NVMeGeneric { DriveInfos.Length: > 0 } nvmeHardDisk)
                     {
-                        Name = nvmeHardDisk.DriveInfos[0].Name,
-                        TotalSpace = Math.Round(ConvertByteToGbyte(nvmeHardDisk.DriveInfos[0].TotalSize), 2),
-                        FreeSpace = Math.Round(ConvertByteToGbyte(nvmeHardDisk.DriveInfos[0].TotalFreeSpace), 2),
-                        SMARTStatus = nvmeHardDisk.Smart.IsValid,
-                    };
-                    disks.Add(di);
+                        DiskInfo di = new DiskInfo()
+                        {
+                            Name = nvmeHardDisk.DriveInfos[0].Name,
+                            TotalSpace = Math.Round(ConvertByteToGbyte(nvmeHardDisk.DriveInfos[0].TotalSize), 2),
+                            FreeSpace = Math.Round(ConvertByteToGbyte(nvmeHardDisk.DriveInfos[0].TotalFreeSpace), 2),
+                            SMARTStatus = nvmeHardDisk.Smart.IsValid,
+                        };
+                        disks.Add(di);
+                    }
                 }
+                return disks;
             }
-            return disks;
+            finally
+            {
+                computer.Close();
+            }
         }
         private DiskInfo GetBuildsStorageInfo()
         {
