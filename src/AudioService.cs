@@ -184,8 +184,8 @@ namespace Agent.Modules
                 if (adi == null)
                     return false;
 
-                bool muted = false;
-                bool device = false;
+                bool muted = true;
+                bool device = true;
                 var coreAudioDevice = _controller.GetDevice(adi.Id);
 
                 if (coreAudioDevice == null)
@@ -198,7 +198,7 @@ namespace Agent.Modules
 
                 if (coreAudioDevice.IsMuted != adi.IsMuted)
                 {
-                    muted = coreAudioDevice.MuteAsync(adi.IsMuted).Result;
+                    muted = coreAudioDevice.MuteAsync(adi.IsMuted).Result == adi.IsMuted;
                 }
 
                 if (adi.IsDefaultDevice && !coreAudioDevice.IsDefaultDevice && isPlayback)

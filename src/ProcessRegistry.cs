@@ -65,14 +65,20 @@ namespace Agent.Modules
 
         public ProcessDescriptor ByName(string name)
         {
-            return _processesByName[name];
+            lock (_registry)
+            {
+                return _processesByName[name];
+            }
         }
         public ProcessDescriptor ByGUID(Guid guid)
         {
-            if (Processes.ContainsKey(guid))
-                return Processes[guid];
-            else
-                return new ProcessDescriptor();
+            lock (_registry)
+            {
+                if (Processes.ContainsKey(guid))
+                    return Processes[guid];
+                else
+                    return new ProcessDescriptor();
+            }
         }
 
         private List<ProcessDescriptor> FindPdInSavedFiles()
@@ -83,7 +89,7 @@ namespace Agent.Modules
             {
                 if(!result.Contains("LastProcessResult"))
                     continue;
-                var reader = new StreamReader(result);
+                using var reader = new StreamReader(result);
                 var serializeResult = reader.ReadToEnd();
                 try
                 {

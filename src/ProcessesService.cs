@@ -56,7 +56,7 @@ namespace Agent.Modules
         {
             try
             {
-                Process p = Process.GetProcessById(pid);
+                using Process p = Process.GetProcessById(pid);
                 return true;
             }
             catch (ArgumentException)
@@ -199,6 +199,7 @@ namespace Agent.Modules
                 {
                     continue;
                 }
+                using Process found = process;
                 try
                 {
                     process.Kill();
@@ -217,7 +218,7 @@ namespace Agent.Modules
             {
                 try
                 {
-                    var proc = Process.GetProcessById(processId);
+                    using var proc = Process.GetProcessById(processId);
                     proc.Kill();
                 }
                 catch (Exception e)
@@ -228,7 +229,7 @@ namespace Agent.Modules
                         {
                             WindowStyle = ProcessWindowStyle.Hidden
                         };
-                        Process.Start(processInfo);
+                        using Process taskkill = Process.Start(processInfo);
                     }
                     catch (Exception ex)
                     {

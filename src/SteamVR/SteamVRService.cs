@@ -127,7 +127,7 @@ public class SteamVRService
         {
             try
             {
-                Process p = Process.GetProcessById(processId);
+                using Process p = Process.GetProcessById(processId);
                 p.Kill();
             }
             catch (Exception e)
@@ -138,7 +138,7 @@ public class SteamVRService
                     {
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
-                    Process.Start(info);
+                    using Process taskkill = Process.Start(info);
                 }
                 catch (Exception ex)
                 {
@@ -244,7 +244,7 @@ public class SteamVRService
                     return null;
                 
                 // Generic trackers get their pose rotated before it is used as the zero pose.
-                if (device.Type == ETrackedDeviceClass.GenericTracker)
+                if (device?.Type == ETrackedDeviceClass.GenericTracker)
                 {
                     zeroPose = HmdMatrix34Helper.RotateZeroPose(zeroPose.Value);
                 }
@@ -293,7 +293,7 @@ public class SteamVRService
             }
             catch (Exception e)
             {
-                log.Error(e.Message, "Error on clearing lighthouse folder!");
+                log.Error(e, "Error on clearing lighthouse folder!");
             }
         }
     }

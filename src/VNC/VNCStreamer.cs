@@ -65,7 +65,7 @@ public class VNCStreamer
 
     public int CreateProgramInstance(int port)
     {
-        Process process = new Process();
+        using Process process = new Process();
         process.StartInfo.FileName = _websockifyPath;
         process.StartInfo.Arguments = $"{port} 127.0.0.1:{_vncPort}";
         process.Start();
@@ -121,7 +121,7 @@ public class VNCStreamer
     {
         try
         {
-            Process.GetProcessById(pid);
+            Process.GetProcessById(pid).Dispose();
         }
         catch (ArgumentException)
         {
