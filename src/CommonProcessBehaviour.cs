@@ -51,7 +51,7 @@ namespace Agent.Modules
         {
             try
             {
-                Process p = Process.GetProcessById(pid);
+                using Process p = Process.GetProcessById(pid);
                 return true;
             }
             catch (ArgumentException)
@@ -232,7 +232,7 @@ namespace Agent.Modules
                 try
                 {
                     log.Information($"Getting process by ID {pd.PID}");
-                    Process p = Process.GetProcessById(pd.PID);
+                    using Process p = Process.GetProcessById(pd.PID);
 
                     
                     log.Information($"Try to kill process {p.ProcessName} {pd.Name} {pd.Path}");
