@@ -1,6 +1,6 @@
 using Agent.Modules.Settings;
 using HTTPProtocol.Models.Settings;
-using HTTPProtorol.Models.Config;
+using HTTPProtocol.Models.Config;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Agent.Controllers;

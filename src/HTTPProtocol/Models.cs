@@ -58,10 +58,7 @@ namespace HTTPProtocol.Models.Config
         /// <summary>The folder of videos, where playlist.txt is written.</summary>
         public string MPVPlaylistPath { get; set; } = "";
     }
-}
 
-namespace HTTPProtorol.Models.Config
-{
     /// <summary>
     /// The location's global settings: the agent keeps whatever JSON the server sends and saves it as
     /// it came.

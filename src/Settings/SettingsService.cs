@@ -3,7 +3,6 @@ using Agent.Modules.Configs;
 using Agent.Modules.Processes;
 using HTTPProtocol.Models.Config;
 using HTTPProtocol.Models.Settings;
-using HTTPProtorol.Models.Config;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using System;

@@ -1,7 +1,7 @@
 using Agent.Modules;
 using Agent.Modules.Settings;
 using HTTPProtocol.Models.Settings;
-using HTTPProtorol.Models.Config;
+using HTTPProtocol.Models.Config;
 using Newtonsoft.Json.Linq;
 
 namespace Agent.Tests;
