@@ -85,7 +85,7 @@ public class SoftwareInfoService : IDisposable
                 {
                     IsRun = true, 
                     Name = SteamVRService.SteamVRProcessName, 
-                    PID = (int)_steamVRProcessInfo.Watcher.Model.ProcessId.Value,
+                    PID = _steamVRProcessInfo.Watcher.Model.ProcessId.Value,
                     Path = _steamVRProcessInfo.Watcher.Model.ExePath
                 };
             }
@@ -108,7 +108,7 @@ public class SoftwareInfoService : IDisposable
                 {
                     IsRun = true,
                     Name = VirtualDesktopProcessInfo.VirtualDesktopName,
-                    PID = (int)VirtualDesktopProcessInfo.Instance.Model.ProcessId.Value,
+                    PID = VirtualDesktopProcessInfo.Instance.Model.ProcessId.Value,
                     Path = VirtualDesktopProcessInfo.Instance.Model.ExePath
                 };
             }
@@ -131,7 +131,7 @@ public class SoftwareInfoService : IDisposable
                 {
                     IsRun = true,
                     Name = BhapticsPlayerProcessInfo.BhapticsPlayerName,
-                    PID = (int)BhapticsPlayerProcessInfo.Instance.Model.ProcessId.Value,
+                    PID = BhapticsPlayerProcessInfo.Instance.Model.ProcessId.Value,
                     Path = BhapticsPlayerProcessInfo.Instance.Model.ExePath
                 };
             }

@@ -83,7 +83,7 @@ public class SteamVRService
                 _processesService.StopProcess(process);
             }
             else
-                KillProcessById((int)_steamVRProcessInfo.Watcher.Model.ProcessId.Value);
+                KillProcessById(_steamVRProcessInfo.Watcher.Model.ProcessId.Value);
 
             if (_agentInfoService.CurrentOpenVrInfo is not null)
             {

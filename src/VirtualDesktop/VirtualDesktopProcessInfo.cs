@@ -91,7 +91,7 @@ public class VirtualDesktopProcessInfo
             }
             else
             {
-                _processesService.KillProcessById((int)Instance.Model.ProcessId.Value);
+                _processesService.KillProcessById(Instance.Model.ProcessId.Value);
                 return null;
             }
         }
