@@ -64,7 +64,7 @@ namespace Agent.Modules
             if(_isPlaying)
                 return Task.CompletedTask;
 
-            var t = Task.Run(() =>
+            return Task.Run(() =>
             {
                 lock (_playLock)
                 {
@@ -75,8 +75,7 @@ namespace Agent.Modules
                         _isPlaying = true;
 
                         var waveFile = Path.Combine(AppContext.BaseDirectory, "Resources", "Audio",
-                            "Talmetia_TransitionMusic" +
-                            ".wav");
+                            "Talmetia_TransitionMusic.wav");
 
                         using var reader = new AudioFileReader(waveFile);
                         using var waveOutEvent = new WaveOutEvent();
@@ -111,8 +110,6 @@ namespace Agent.Modules
                     }
                 }
             });
-
-            return t;
         }
         
         public async Task<List<AudioDeviceInfo>> GetDevices(DeviceType type) =>

@@ -74,8 +74,7 @@ namespace Agent.Modules
                 process.StartInfo.Arguments = pd.Args;
                 log.Information("Starting process " + pd.AppName + " " + pd.Path);
 
-                var islocked = IsFileLocked(pd.Path);
-                if (islocked)
+                if (IsFileLocked(pd.Path))
                     log.Error("FILE IS LOCKED");
 
                 process.Start();

@@ -146,8 +146,7 @@ namespace Agent.Modules
         }
         public StartProcessResult RestartProcess(ProcessDescriptor pd, bool startWatcher = true)
         {
-            IProcessBehaviour bh = GetProcessBehaviour(pd);
-            var r = bh.Restart(pd);
+            var r = GetProcessBehaviour(pd).Restart(pd);
             ProcessLogger.LogProcess("RestartProcess", r);
             return r;
         }

@@ -22,7 +22,7 @@ namespace Agent.Modules.HealthCheck
         /// </summary>
         public SystemComponents GetComponents()
         {
-            SystemComponents p = new SystemComponents()
+            return new SystemComponents()
             {
                 GPUModel = GetGpuInfo(),
                 CPUModel = GetCpuInfo(),
@@ -33,7 +33,6 @@ namespace Agent.Modules.HealthCheck
                 BuildsFolderSpace = GetBuildsStorageInfo(),
                 FirewallStatus = GetFirewallStatus(),
             };
-            return p;
         }
 
         /// <summary>
@@ -56,7 +55,6 @@ namespace Agent.Modules.HealthCheck
         /// </summary>
         private string GetGpuInfo()
         {
-            string gpuInfo = string.Empty;
             using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController WHERE AdapterCompatibility='NVIDIA' OR AdapterCompatibility='AMD'");
 
             using ManagementObjectCollection managementObjects = managementObjectSearcher.Get();
@@ -64,12 +62,11 @@ namespace Agent.Modules.HealthCheck
             {
                 return managementObject["Name"].ToString();
             }
-            return gpuInfo;
+            return string.Empty;
         }
 
         private string GetMotherBoardInfo()
         {
-            string motherboardInfo = string.Empty;
             using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard");
 
             using ManagementObjectCollection managementObjects = managementObjectSearcher.Get();
@@ -77,11 +74,10 @@ namespace Agent.Modules.HealthCheck
             {
                 return managementObject["Product"].ToString();
             }
-            return motherboardInfo;
+            return string.Empty;
         }
         private double GetRamQty()
         {
-            double ram = 0;
             using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
 
             using ManagementObjectCollection managementObjects = managementObjectSearcher.Get();
@@ -93,7 +89,7 @@ namespace Agent.Modules.HealthCheck
                 return Math.Round(physicalMemoryGb);
             }
 
-            return ram;
+            return 0;
         }
         private List<NetCardInfo> GetNetworkAdaptersInfo()
         {

@@ -100,8 +100,7 @@ namespace Agent.Modules.LocalMplayer
         }
         private void CloseOpened()
         {
-            string procname = "mpv";
-            Process[] allProcessesByName = Process.GetProcessesByName(procname);
+            Process[] allProcessesByName = Process.GetProcessesByName("mpv");
 
             foreach (Process proc in allProcessesByName)
             {

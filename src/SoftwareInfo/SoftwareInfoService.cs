@@ -149,9 +149,7 @@ public class SoftwareInfoService : IDisposable
             return null;
         if (!File.Exists(fullPath))
             return null;
-        string manifestStr = File.ReadAllText(fullPath);
-        
-        return manifestStr;
+        return File.ReadAllText(fullPath);
     }
 
     public List<String> GetGameManifestList()
@@ -195,8 +193,7 @@ public class SoftwareInfoService : IDisposable
 
     public string GetIpAddress()
     {
-        IPHostEntry host;
-        host = Dns.GetHostEntry(Dns.GetHostName());
+        IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
         
         foreach (IPAddress ip in host.AddressList)
         {
@@ -228,8 +225,6 @@ public class SoftwareInfoService : IDisposable
 
             // Creates the config folder, so the method returns a folder that exists.
             if (!Directory.Exists(configPath)) Directory.CreateDirectory(configPath);
-
-            var trackingIni = Path.Combine(configPath, "Tracking.ini");
 
             return configPath;
         }

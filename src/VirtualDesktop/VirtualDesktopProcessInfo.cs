@@ -44,16 +44,12 @@ public class VirtualDesktopProcessInfo
         
     public static string GetVirtualDesktopStreamerInstallLocation()
     {
-        bool is64Bit = Environment.Is64BitProcess;
-
         // In Agent - Register under the same path regardless of whether OS is 64/32-bit
         using RegistryKey virtualDesktopKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using RegistryKey displayKey = virtualDesktopKey.OpenSubKey(@"SOFTWARE\Virtual Desktop, Inc.\Virtual Desktop Streamer");
 
         // Returns null when the key or its Path value is missing.
-        string path = displayKey?.GetValue("Path")?.ToString();
-
-        return path;
+        return displayKey?.GetValue("Path")?.ToString();
     }
 
     /// <summary>
