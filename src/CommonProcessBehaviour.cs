@@ -262,10 +262,10 @@ namespace Agent.Modules
 
         private void OnProcessStopped(object? sender, EventArgs e)
         {
-            var appProcessInfo = sender as AppProcessWatcher;
-            if(appProcessInfo != null && appProcessInfo.Model?.ExePath != null )
+            var watcher = sender as AppProcessWatcher;
+            if(watcher != null && watcher.Model?.ExePath != null )
             {
-                var pair = _processWatchers.FirstOrDefault(pair => pair.Value == appProcessInfo);
+                var pair = _processWatchers.FirstOrDefault(pair => pair.Value == watcher);
                 var pd = pair.Key;
                 if(pd != null)
                 {

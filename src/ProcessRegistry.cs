@@ -17,7 +17,7 @@ namespace Agent.Modules
         public IDictionary<Guid, ProcessDescriptor> Processes { get; } =
             new Dictionary<Guid, ProcessDescriptor>();
 
-        object _registry = new object();
+        object _lock = new object();
 
         IDictionary<string, ProcessDescriptor> _processesByName = 
             new Dictionary<string, ProcessDescriptor>();
@@ -40,7 +40,7 @@ namespace Agent.Modules
 
         public void Add(ProcessDescriptor pd)
         {
-            lock(_registry)
+            lock(_lock)
             {
                 Processes.Add(pd.GUID, pd);
                 _processesByName.Add(pd.Name, pd);
@@ -48,7 +48,7 @@ namespace Agent.Modules
         }
         public void Remove(ProcessDescriptor pd)
         {
-            lock(_registry)
+            lock(_lock)
             {
                 Processes.Remove(pd.GUID);
                 _processesByName.Remove(pd.Name);
@@ -56,7 +56,7 @@ namespace Agent.Modules
         }
         public void Update(ProcessDescriptor pd)
         {
-            lock (_registry)
+            lock (_lock)
             {
                 _processesByName[pd.Name] = pd;
                 Processes[pd.GUID] = pd;
@@ -65,14 +65,14 @@ namespace Agent.Modules
 
         public ProcessDescriptor ByName(string name)
         {
-            lock (_registry)
+            lock (_lock)
             {
                 return _processesByName[name];
             }
         }
         public ProcessDescriptor ByGUID(Guid guid)
         {
-            lock (_registry)
+            lock (_lock)
             {
                 if (Processes.ContainsKey(guid))
                     return Processes[guid];

@@ -43,9 +43,9 @@ namespace Agent.Modules
             return _behaviors.GetValueOrDefault(pd.Name, _defaultBehaviour);
         }
 
-        public ProcessDescriptor ByName(string Name)
+        public ProcessDescriptor ByName(string name)
         {
-            return _registry.ByName(Name);
+            return _registry.ByName(name);
         }
         public ProcessDescriptor ByGUID(Guid guid)
         { 

@@ -49,7 +49,7 @@ namespace Agent.Modules.HealthCheck
         /// </summary>
         public void CheckAndGenerateDailyReport(string role)
         {
-            CheckDirectoryExistance();
+            CheckDirectoryExistence();
 
             string[] files = Directory.GetFiles(_reportsRoot);
 
@@ -75,9 +75,9 @@ namespace Agent.Modules.HealthCheck
             isPreparingNewReport = true;
             try
             {
-                var componets = _dataCollector.GetComponents();
-                componets = _analyzer.Analyze(componets, role);
-                SaveHealthCheckReport(componets);
+                var components = _dataCollector.GetComponents();
+                components = _analyzer.Analyze(components, role);
+                SaveHealthCheckReport(components);
             }
             catch (Exception ex)
             {
@@ -88,7 +88,7 @@ namespace Agent.Modules.HealthCheck
         
         public void SaveHealthCheckReport(SystemComponents data)
         {
-            CheckDirectoryExistance();
+            CheckDirectoryExistence();
            
             // Second-resolution file names, so two saves in the same second overwrite each other.
             string filename = DateTime.Now.ToString("yyyyMMddHHmmss")+".json";
@@ -104,9 +104,9 @@ namespace Agent.Modules.HealthCheck
         /// </summary>
         private SystemComponents? GetNewestReport()
         {
-            CheckDirectoryExistance();
+            CheckDirectoryExistence();
             string newestReportFile = "";
-            DateTime newestCreationTime = DateTime.MinValue;
+            DateTime newestWriteTime = DateTime.MinValue;
 
             string[] files = Directory.GetFiles(_reportsRoot);
 
@@ -114,10 +114,10 @@ namespace Agent.Modules.HealthCheck
 
             foreach (var file in files)
             {
-                DateTime creationTime = File.GetLastWriteTime(file);
-                if (creationTime > newestCreationTime)
+                DateTime writeTime = File.GetLastWriteTime(file);
+                if (writeTime > newestWriteTime)
                 {
-                    newestCreationTime = creationTime;
+                    newestWriteTime = writeTime;
                     newestReportFile = file;
                 }
             }
@@ -131,7 +131,7 @@ namespace Agent.Modules.HealthCheck
                 return new SystemComponents();
             }
         }
-        private void CheckDirectoryExistance()
+        private void CheckDirectoryExistence()
         {
             if (!Directory.Exists(_reportsRoot))
             {

@@ -16,7 +16,7 @@ namespace Agent.Modules.Settings
     {
         private string _configRoot;
         private string _buildsRoot;
-        private bool _isUpating;
+        private bool _isUpdating;
         private int _programPort;
         private string _devconRoot;
         private readonly Serilog.ILogger log = Serilog.Log.ForContext(typeof(ProcessRegistry));
@@ -84,15 +84,15 @@ namespace Agent.Modules.Settings
         /// </summary>
         internal void UpdateSettings(AgentSettings settings)
         {
-            if (_isUpating) return;
+            if (_isUpdating) return;
             try
             {
-                _isUpating = true;
+                _isUpdating = true;
                 Settings.Update(settings);
             }
             finally
             {
-                _isUpating = false;
+                _isUpdating = false;
             }
 
         }

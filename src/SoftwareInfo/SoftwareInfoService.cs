@@ -283,9 +283,9 @@ public class SoftwareInfoService : IDisposable
             log.Error("Manifest path is outside of builds folder: " + manifest);
             return;
         }
-        var filenameWOE = Path.GetFileNameWithoutExtension(manifest);
+        var filenameWithoutExtension = Path.GetFileNameWithoutExtension(manifest);
         // The timestamp suffix looks like Manifest_31012024_153000.json.
-        var archive = filenameWOE + "_" + DateTime.Now.ToString("ddMMyyyy_HHmmss") + ".json";
+        var archive = filenameWithoutExtension + "_" + DateTime.Now.ToString("ddMMyyyy_HHmmss") + ".json";
         var archivePath = Path.Combine(_settingService.Settings.Item().BuildsPath, path, archive);
         try
         {
