@@ -48,10 +48,10 @@ namespace Agent.Modules.OBS
             KillCurrentOBS();
 
             Process proc = new Process();
-            string param = _settingsService.Settings.Item().ShowNameOnStream ? _withNameScene : _withoutNameScene;
+            string scene = _settingsService.Settings.Item().ShowNameOnStream ? _withNameScene : _withoutNameScene;
             // The scene name is added without quotes, so a name with spaces splits into separate
             // arguments.
-            string args = _args + " --scene " + param;
+            string args = _args + " --scene " + scene;
             try
             {
                 proc.StartInfo.WorkingDirectory = _path;
